@@ -49,10 +49,13 @@ namespace ToolBelt
         public static UpdateInfo Fetch()
         {
             PrepareNetwork();
+            // TOOLBELT_FEED_URL, when set, points the check at another feed (a test server).
+            string feed = Environment.GetEnvironmentVariable("TOOLBELT_FEED_URL");
+            if (String.IsNullOrEmpty(feed)) feed = FeedUrl;
             string json;
             // The version and tick count in the query make each request URL unique, so no cache
             // returns an old answer.
-            using (WebClient wc = NewClient()) { json = wc.DownloadString(FeedUrl + "?v=" + Program.Version + "&t=" + DateTime.UtcNow.Ticks); }
+            using (WebClient wc = NewClient()) { json = wc.DownloadString(feed + "?v=" + Program.Version + "&t=" + DateTime.UtcNow.Ticks); }
             Dictionary<string, object> d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
             Func<string, string> s = delegate(string k) { return d.ContainsKey(k) && d[k] != null ? Convert.ToString(d[k]) : String.Empty; };
             UpdateInfo u = new UpdateInfo();
