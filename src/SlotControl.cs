@@ -37,7 +37,6 @@ namespace ToolBelt
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.Clear(Theme.Back);
             using (SolidBrush b = new SolidBrush(hover ? Theme.Hover : Theme.Tile))
                 g.FillRectangle(b, ClientRectangle);
 
