@@ -523,7 +523,8 @@ namespace ToolBelt
         }
 
         /// <summary>
-        /// Every change saves at once, so the file on disk always matches the slots.
+        /// Every change saves at once, so the file on disk always matches the slots, unless it
+        /// could not be read at start.
         /// </summary>
         private void SlotChanged(int i)
         {

@@ -28,6 +28,9 @@ namespace ToolBelt
         public bool   AutoUpdate = true;  // once a day, quietly - never interrupts
         public string SkipVersion = String.Empty;
 
+        // Set when the file could not be read, so Save leaves the user's file as it is.
+        private bool unread;
+
         public Settings()
         {
             for (int i = 0; i < SlotCount; i++) Slots[i] = new Slot();
@@ -102,13 +105,16 @@ namespace ToolBelt
                     }
                 }
             }
-            catch { /* a half-written settings file just means defaults for now */ }
+            // A locked or half-written settings file just means defaults for now; the file
+            // itself is kept for the next start.
+            catch { s = Defaults(); s.unread = true; }
 
             return s;
         }
 
         public void Save()
         {
+            if (unread) return;
             try
             {
                 // Creating the folder is harmless if it already exists.

@@ -96,8 +96,8 @@ namespace ToolBelt
             if (File.Exists(path)) File.Delete(path);
 
             using (WebClient wc = NewClient())
+            using (ManualResetEvent done = new ManualResetEvent(false))
             {
-                ManualResetEvent done = new ManualResetEvent(false);
                 Exception error = null;
                 wc.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e) { if (progress != null) progress(e.ProgressPercentage); };
                 wc.DownloadFileCompleted   += delegate(object sender, System.ComponentModel.AsyncCompletedEventArgs e) { error = e.Error; done.Set(); };

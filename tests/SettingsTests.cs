@@ -55,6 +55,13 @@ namespace ToolBelt.Tests
             Assert.Equal("/p a.txt", back.Slots[5].Args);
             Assert.Equal("Print", back.Slots[5].Label);
             Assert.True(back.Slots[5].Admin);
+
+            // A file locked while the belt starts gives the defaults, and saving leaves it as it is.
+            Settings locked;
+            using (File.Open(Settings.FilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) locked = Settings.Load();
+            Assert.Equal("Notepad", locked.Slots[1].Label);
+            locked.Save();
+            Assert.Equal("Print", Settings.Load().Slots[5].Label);
         }
     }
 }
