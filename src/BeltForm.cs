@@ -20,7 +20,7 @@ namespace ToolBelt
         public Settings Settings;
 
         private readonly BeltButton beltButton;
-        private readonly SlotControl[] slots = new SlotControl[12];
+        private readonly SlotControl[] slots = new SlotControl[Settings.SlotCount];
         private readonly ClockControl clock;
         private readonly ToolTip tips;
         private readonly float dpiScale;
@@ -156,7 +156,7 @@ namespace ToolBelt
             {
                 try
                 {
-                    using (EventWaitHandle h = new EventWaitHandle(false, EventResetMode.ManualReset, "Belvelor.ToolBelt.ExitRequest"))
+                    using (EventWaitHandle h = new EventWaitHandle(false, EventResetMode.ManualReset, Program.ExitSignalName))
                     {
                         // The event is manual-reset and named, so it can still be signaled from an
                         // earlier request if another process holds it open. Resetting first stops
@@ -333,9 +333,9 @@ namespace ToolBelt
             int prefSlotW = Settings.ShowLabels ? Px(SlotWidths[Settings.BarSize]) : h + Px(6);
             // The 24 px floor wins on very narrow screens, so the slots can then run past the
             // clock.
-            int slotW = Math.Max(Px(24), Math.Min(prefSlotW, usable / 12));
+            int slotW = Math.Max(Px(24), Math.Min(prefSlotW, usable / Settings.SlotCount));
             int slotGap = Px(2);
-            int used = slotW * 12;
+            int used = slotW * Settings.SlotCount;
             int startX = btnW + pad + (Settings.CenterSlots ? Math.Max(0, (usable - used) / 2) : 0);
 
             for (int i = 0; i < slots.Length; i++)
@@ -515,7 +515,7 @@ namespace ToolBelt
         {
             // Out-of-range or equal indexes do nothing, so Move left at slot 0 or Move right at
             // slot 11 is harmless.
-            if (a == b || a < 0 || b < 0 || a >= 12 || b >= 12) return;
+            if (a == b || a < 0 || b < 0 || a >= Settings.SlotCount || b >= Settings.SlotCount) return;
             Slot tmp = Settings.Slots[a];
             Settings.Slots[a] = Settings.Slots[b];
             Settings.Slots[b] = tmp;
@@ -679,7 +679,7 @@ namespace ToolBelt
                 left.Enabled = i > 0;
                 ToolStripMenuItem right = Item("Move right", "Swap this slot with the one to its right.\n(You can also drag slots to rearrange them.)",
                     delegate { SwapSlots(i, i + 1); });
-                right.Enabled = i < 11;
+                right.Enabled = i < Settings.SlotCount - 1;
                 m.Items.Add(left);
                 m.Items.Add(right);
                 m.Items.Add(Item("Clear this slot", "Empties this slot. Nothing is deleted from your PC - only the button is removed.",
@@ -766,7 +766,7 @@ namespace ToolBelt
                         "Tool Belt", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                     // Each slot is saved and refreshed on its own, so the settings file is written
                     // 12 times.
-                    for (int i = 0; i < 12; i++) { Settings.Slots[i] = new Slot(); SlotChanged(i); }
+                    for (int i = 0; i < Settings.SlotCount; i++) { Settings.Slots[i] = new Slot(); SlotChanged(i); }
                 }));
 
             m.Items.Add(Item("Open settings folder", "Opens the folder holding ToolBelt.ini, the file with all your slots and settings.\n" +
