@@ -68,11 +68,11 @@ namespace ToolBelt
             try
             {
                 string path;
-                uint attrs = SHGFI_SYSICONINDEX;
-                uint attrFlag = 0;
+                uint flags = SHGFI_SYSICONINDEX;
+                uint fileAttrs = 0;
                 // A URL has no file on disk, so a made-up ".html" name with the normal-file
                 // attribute asks for the icon of the default web page handler.
-                if (slot.IsUrl) { path = ".html"; attrs |= SHGFI_USEFILEATTRIBUTES; attrFlag = FILE_ATTRIBUTE_NORMAL; }
+                if (slot.IsUrl) { path = ".html"; flags |= SHGFI_USEFILEATTRIBUTES; fileAttrs = FILE_ATTRIBUTE_NORMAL; }
                 else
                 {
                     path = slot.ExpandedTarget;
@@ -81,7 +81,7 @@ namespace ToolBelt
                 }
 
                 SHFILEINFO sh = new SHFILEINFO();
-                SHGetFileInfo(path, attrFlag, ref sh, (uint)Marshal.SizeOf(sh), attrs);
+                SHGetFileInfo(path, fileAttrs, ref sh, (uint)Marshal.SizeOf(sh), flags);
 
                 IntPtr hIcon = IntPtr.Zero;
                 // The big icons live in the system's extra-large image list.
@@ -98,8 +98,8 @@ namespace ToolBelt
                 if (hIcon == IntPtr.Zero)
                 {
                     SHFILEINFO sh0 = new SHFILEINFO();
-                    SHGetFileInfo(path, attrFlag, ref sh0, (uint)Marshal.SizeOf(sh0),
-                        SHGFI_ICON | SHGFI_LARGEICON | (attrs & SHGFI_USEFILEATTRIBUTES));
+                    SHGetFileInfo(path, fileAttrs, ref sh0, (uint)Marshal.SizeOf(sh0),
+                        SHGFI_ICON | SHGFI_LARGEICON | (flags & SHGFI_USEFILEATTRIBUTES));
                     hIcon = sh0.hIcon;
                 }
                 if (hIcon == IntPtr.Zero) return null;
