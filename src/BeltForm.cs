@@ -742,10 +742,9 @@ namespace ToolBelt
             int n = 1;
             foreach (Screen s in Screen.AllScreens)
             {
-                Screen screen = s;
                 string name = "Monitor " + (n++) + "  (" + s.Bounds.Width + " x " + s.Bounds.Height + ")" + (s.Primary ? "  - main" : string.Empty);
                 ToolStripMenuItem it = Item(name, "Move the belt to the top of this screen.",
-                    delegate { Settings.Monitor = screen.DeviceName; Settings.Save(); DockBar(); });
+                    delegate { Settings.Monitor = s.DeviceName; Settings.Save(); DockBar(); });
                 it.Checked = s.DeviceName == current.DeviceName;
                 mon.DropDownItems.Add(it);
             }

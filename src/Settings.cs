@@ -91,7 +91,7 @@ namespace ToolBelt
                     }
                     // Slot keys are numbered from 1 in the file and stored from 0; numbers outside
                     // 1 to 12 are ignored, and a duplicate key keeps the later value.
-                    System.Text.RegularExpressions.Match sm = Regex.Match(key, @"^slot(\d+)\.(\w+)$");
+                    Match sm = Regex.Match(key, @"^slot(\d+)\.(\w+)$");
                     if (!sm.Success) continue;
                     int idx = Int32.Parse(sm.Groups[1].Value) - 1;
                     if (idx < 0 || idx >= SlotCount) continue;
