@@ -25,7 +25,7 @@ namespace ToolBelt
         public bool IsUrl { get { return !IsEmpty && Regex.IsMatch(Target.Trim(), @"^[a-zA-Z][a-zA-Z0-9+.\-]*://"); } }
 
         /// <summary>
-        /// Unlike IsMissing, this touches the disk on every read.
+        /// Like IsMissing, this touches the disk on every read.
         /// </summary>
         public bool IsFolder { get { return !IsEmpty && !IsUrl && Directory.Exists(ExpandedTarget); } }
 
